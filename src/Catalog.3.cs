@@ -10,6 +10,7 @@ namespace AutoMapPins
         public Heightmap.Biome Biomes;
         public Heightmap.Biome Learned;
         public bool DefaultOn;
+        public bool Dungeon, Trader, Advanced;
         public float RespawnMinutes;
         public float Spacing;
         public string IconItem;

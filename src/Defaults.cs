@@ -3,24 +3,6 @@ namespace AutoMapPins;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 
-// How the configuration manager draws a setting.
-internal sealed class ConfigurationManagerAttributes
-{
-    /// <summary>
-    /// The configuration manager reads these fields by name, so they must keep their names. A null
-    /// field leaves its own behaviour unchanged.
-    /// </summary>
-    public int? Order;
-    public bool? IsAdvanced;
-    public bool? Browsable;
-    public bool? HideDefaultButton;
-    /// <summary>
-    /// Called with the setting's entry to draw it in place of the usual control, as HandPins.Draw
-    /// does.
-    /// </summary>
-    public System.Action<ConfigEntryBase> CustomDrawer;
-}
-
 // Which things show up by default.
 internal static class Defaults
 {

@@ -112,6 +112,7 @@ namespace AutoMapPins
         {
             if (!Ready()) return;
             MapView.Dirty = true;
+            if (r.IsPortal) PortalLink.Update(r);
             Pins.TryGetValue(r, out var pin);
             // A record that should not show loses its pin entirely rather than having it hidden.
             if (!Visible(r)) { if (pin != null) Take(r, pin); return; }

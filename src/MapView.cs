@@ -479,7 +479,7 @@ internal static class MapView
         if (thing != null)
         {
             long now = ZNet.instance != null ? ZNet.instance.GetTime().Ticks : 0;
-            if (thing.Kind == Kind.Pickup && thing.RespawnMinutes > 0)
+            if (thing.Kind == Kind.Plant && thing.RespawnMinutes > 0)
                 extra.Add(record.FadedUntil > now
                     ? $"<color=#ffcf70>Picked: grows back in {Mathf.Max(1, Mathf.CeilToInt((record.FadedUntil - now) / (float)TimeSpan.TicksPerMinute))} min</color>"
                     : "<color=#9be07a>Ready to pick</color>");

@@ -209,7 +209,7 @@ internal static class Tracker
             Records.Save();
             MapPins.Clear();
             Records.Load(world);
-            Catalog.ForgetUnknownSpawners();
+            Catalog.ForgetUnknown();
             CarturImport.Run();
             ForgetInside();
             UncoverPlaces();
@@ -323,15 +323,16 @@ internal static class Tracker
         if (!Plugin.AutoPinning) return;
 
         // Crops you planted are no find.
-        if (thing.Kind == Kind.Pickable && Planted(at)) return;
+        if (thing.Kind == Kind.Plant && Planted(at)) return;
 
         Heightmap.Biome biome = WorldGenerator.instance.GetBiome(at);
         if (!Catalog.IsOn(biome, thing)) return;
 
         Record record = new() { Thing = thing.Id, Biome = biome, Pos = at };
         if (!id.IsNone()) record.Members.Add(id);
+        if (thing.Kind == Kind.Spawner && zdo != null) record.Icon = Catalog.NestIcon(zdo.GetPrefab(), thing);
 
-        Pickable pickable = thing.Kind == Kind.Pickable && candidate.View != null ? candidate.View.GetComponent<Pickable>() : null;
+        Pickable pickable = thing.Kind == Kind.Plant && candidate.View != null ? candidate.View.GetComponent<Pickable>() : null;
         if (pickable != null && !string.IsNullOrEmpty(pickable.m_overrideName)) record.Label = pickable.m_overrideName;
 
         // A place that already has a pin of yours nearby is hidden.
@@ -513,7 +514,7 @@ internal static class Tracker
 
     /// <summary>Kinds whose presence the world scan can confirm.</summary>
     private static bool Checked(Thing thing) =>
-        thing.Kind == Kind.Deposit || thing.Kind == Kind.Beehive || thing.Kind == Kind.Pickable ||
+        thing.Kind == Kind.Deposit || thing.Kind == Kind.Beehive || thing.Kind == Kind.Plant ||
         thing.Kind == Kind.Spawner || thing.Kind == Kind.Chest || thing.Kind == Kind.Built;
 
     /// <summary>The scan key of a thing - deposits are all one, and so are spawners.</summary>
@@ -563,7 +564,7 @@ internal static class Tracker
             if (!wanted.Contains(key)) continue;
 
             // A picked thing that never grows back is gone.
-            if (thing.Kind == Kind.Pickable && thing.RespawnMinutes <= 0f && zdo.GetBool(ZDOVars.s_picked, false)) continue;
+            if (thing.Kind == Kind.Plant && thing.RespawnMinutes <= 0f && zdo.GetBool(ZDOVars.s_picked, false)) continue;
 
             Vector3 at = zdo.GetPosition();
             if (!ScannedObjects.TryGetValue(key, out Dictionary<long, List<Vector3>> cells))
@@ -792,6 +793,7 @@ internal static class Tracker
                 Records.Dirty = true;
                 MapPins.Refresh(record);
             }
+            else if (PortalLink.Update(record)) MapPins.Refresh(record);
         }
     }
 
@@ -912,7 +914,7 @@ internal static class Tracker
                 continue;
             }
 
-            if (thing != null && thing.Kind == Kind.Pickable)
+            if (thing != null && thing.Kind == Kind.Plant)
             {
                 bool picked = zdo.GetBool(ZDOVars.s_picked, false);
                 if (picked && thing.RespawnMinutes <= 0f)
@@ -964,7 +966,7 @@ internal static class Tracker
         }
         else record.UnseenFor = 0f;
 
-        if (thing != null && thing.Kind == Kind.Pickable && thing.RespawnMinutes > 0f)
+        if (thing != null && thing.Kind == Kind.Plant && thing.RespawnMinutes > 0f)
         {
             // The pin fades only when every member is picked. Zero means not faded.
             long fadedUntil = anyUnpicked || regrowsAt == long.MaxValue ? 0L : regrowsAt;

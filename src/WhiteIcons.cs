@@ -203,6 +203,8 @@ namespace AutoMapPins
             // An exact id wins over the word search. For example, place:Hildir_crypt gets the
             // tombstone here, not the crypt entrance that "Crypt" would give.
             if (ById.TryGetValue(thing.Id, out named)) return named;
+            named = Catalog.WhiteIconOf(thing);
+            if (named != null) return named;
 
             // Words are tried in array order with case ignored, so the first match wins. For
             // example, "Mistlands_Lighthouse" would match "Mistlands_" before "House" if ById did
