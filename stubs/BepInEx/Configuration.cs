@@ -39,7 +39,6 @@ namespace BepInEx.Configuration
         public Type ValueType { get; }
         protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
     }
 
@@ -62,7 +61,6 @@ namespace BepInEx.Configuration
             return value;
         }
 
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         public override string ToDescriptionString() => $"# Acceptable value range: From {ConfigFile.Serialize(MinValue)} to {ConfigFile.Serialize(MaxValue)}";
     }
 
@@ -140,12 +138,9 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public IEnumerable<ConfigEntryBase> Entries => _entries.Values;
         public event EventHandler<SettingChangedEventArgs> SettingChanged;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
+        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
             _owner = ownerMetadata;

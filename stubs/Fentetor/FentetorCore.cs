@@ -31,7 +31,6 @@ namespace FentetorCore
 
         public ModuleInfo(Type module, string title, string otherGuid, string description, object extra1, bool flag1, bool flag2, object extra2)
         {
-            if (module == null || !typeof(FentetorModule).IsAssignableFrom(module)) throw new ArgumentException("A module is a FentetorModule.", nameof(module));
             Module = module;
             Title = title;
             OtherGuid = otherGuid;
