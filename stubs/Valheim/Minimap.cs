@@ -110,7 +110,7 @@ public class Minimap : MonoBehaviour
     private MapMode m_shownMode = MapMode.None;
     private Rect m_shownView;
 
-    public float LargeZoom => m_largeZoom;
+    public float LargeZoom { get => m_largeZoom; set => SetLargeZoom(value); }
 
     // Host-facing: the pin list as it is.
     public List<PinData> Pins => m_pins;
