@@ -85,7 +85,8 @@ public static class ValheimHost
         GameObject go = Prefab(name, typeof(ItemDrop));
         ItemDrop drop = go.GetComponent<ItemDrop>();
         drop.m_itemData.m_shared.m_name = token ?? "$item_" + name.ToLowerInvariant();
-        drop.m_itemData.m_shared.m_icons = new[] { icon ?? Minimap.BlankSprite(32, Color.white) };
+        if (icon == null) { icon = Minimap.BlankSprite(32, Color.white); icon.name = name; }
+        drop.m_itemData.m_shared.m_icons = new[] { icon };
         ObjectDB.instance.m_items.Add(go);
         return go;
     }
