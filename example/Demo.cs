@@ -20,6 +20,7 @@ public static class Demo
     public static readonly Vector3 Haldor = new(-650f, 30f, 0f);
     public static readonly Vector3 Hive = new(480f, 30f, 0f);
     public static readonly Vector3 Sap = new(900f, 40f, 0f);
+    public static readonly Vector3 Morkhalla = new(2000f, 30f, 2000f);
 
     // BepInEx's part: the config folder, then the plug-in on its own object (Awake binds and patches).
     public static GameObject LoadPlugin(string configPath)
@@ -86,6 +87,7 @@ public static class Demo
         zones.PlaceLocation(ValheimHost.AddLocation("Crypt2", Heightmap.Biome.BlackForest), Crypt);
         zones.PlaceLocation(ValheimHost.AddLocation("Eikthyrnir", Heightmap.Biome.Meadows), Altar);
         zones.PlaceLocation(ValheimHost.AddLocation("Vendor_BlackForest", Heightmap.Biome.BlackForest), Haldor);
+        zones.PlaceLocation(ValheimHost.AddLocation("MorkBorg", Heightmap.Biome.Swamp), Morkhalla, false);
 
         ZNetScene scene = ZNetScene.instance;
         scene.Spawn("rock4_copper", Copper);
