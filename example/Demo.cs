@@ -20,6 +20,7 @@ public static class Demo
     public static readonly Vector3 Haldor = new(-650f, 30f, 0f);
     public static readonly Vector3 Hive = new(480f, 30f, 0f);
     public static readonly Vector3 Sap = new(900f, 40f, 0f);
+    public static readonly Vector3 Portal = new(40f, 30f, -30f);
 
     // BepInEx's part: the config folder, then the plug-in on its own object (Awake binds and patches).
     public static GameObject LoadPlugin(string configPath)
@@ -97,6 +98,14 @@ public static class Demo
         scene.Spawn("Beehive", Hive);
         // A sap extractor someone built: builds are pinned whoever made them.
         scene.Spawn("piece_sapcollector", Sap).GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_creator, 99L);
+        // A wooden portal the player built by the start, tagged "Meadows".
+        GameObject portal = ValheimHost.Prefab("portal_wood", typeof(TeleportWorld), typeof(Piece));
+        portal.GetComponent<Piece>().m_name = "$piece_portal";
+        portal.GetComponent<Piece>().m_icon = Minimap.BlankSprite(32, new Color(0.6f, 0.4f, 0.2f));
+        portal.GetComponent<Piece>().m_icon.name = "portal_wood";
+        ZDO portalZdo = scene.Spawn("portal_wood", Portal).GetComponent<ZNetView>().GetZDO();
+        portalZdo.Set(ZDOVars.s_creator, 1L);
+        portalZdo.Set(ZDOVars.s_tag, "Meadows");
         return player;
     }
 

@@ -23,6 +23,13 @@ Demo.WalkTo(Demo.Chest);
 Demo.Near<Container>(Demo.Chest).GetInventory().RemoveAll();
 Demo.Wait(3);
 
+// The portal by the start is pinned under its tag, and its pin follows a new tag.
+string PortalPin() => Minimap.instance.Pins.FirstOrDefault(pin => Utils.DistanceXZ(pin.m_pos, Demo.Portal) < 1f)?.m_name ?? "(none)";
+Console.WriteLine($"Portal pin: {PortalPin()}");
+Demo.Near<TeleportWorld>(Demo.Portal).SetText("Home");
+Demo.Wait(1);
+Console.WriteLine($"Portal pin after retagging it \"Home\": {PortalPin()}");
+
 Minimap.instance.SetMapMode(Minimap.MapMode.Large);
 Minimap.instance.SetLargeZoom(0.1f);
 Minimap.instance.SetMapCentre(new Vector3(125f, 0f, 0f));
