@@ -845,6 +845,7 @@ internal static class Tracker
                 Records.Dirty = true;
                 MapPins.Refresh(record);
             }
+            else if (PortalLink.Update(record)) MapPins.Refresh(record);
         }
 
         // Only the server removes portal pins for missing objects. A client may not have every
