@@ -21,6 +21,7 @@ public static class Demo
     public static readonly Vector3 Hive = new(480f, 30f, 0f);
     public static readonly Vector3 Sap = new(900f, 40f, 0f);
     public static readonly Vector3 Morkhalla = new(2000f, 30f, 2000f);
+    public static readonly Vector3 Runestone = new(0f, 30f, 200f);
 
     // BepInEx's part: the config folder, then the plug-in on its own object (Awake binds and patches).
     public static GameObject LoadPlugin(string configPath)
@@ -88,6 +89,8 @@ public static class Demo
         zones.PlaceLocation(ValheimHost.AddLocation("Eikthyrnir", Heightmap.Biome.Meadows), Altar);
         zones.PlaceLocation(ValheimHost.AddLocation("Vendor_BlackForest", Heightmap.Biome.BlackForest), Haldor);
         zones.PlaceLocation(ValheimHost.AddLocation("MorkBorg", Heightmap.Biome.Swamp), Morkhalla, false);
+        // A runestone off the path: an advanced kind, off by default.
+        zones.PlaceLocation(ValheimHost.AddLocation("Runestone", Heightmap.Biome.Meadows), Runestone);
 
         ZNetScene scene = ZNetScene.instance;
         scene.Spawn("rock4_copper", Copper);
