@@ -1,5 +1,6 @@
 // Jobs 1 to 5: the start, the catalog, auto pinning, the records and keeping up.
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -14,6 +15,7 @@ public class StartTests : PluginTest
 {
     private static Record Only(string thing) => Records.All.Single(record => record.Thing == thing);
     private static bool Pinned(Record record) => MapPins.PinOf(record) != null;
+    private static IEnumerable<Record> Things => Records.All.Where(record => !record.IsPortal);
 
     private void Restart()
     {
@@ -105,7 +107,7 @@ public class StartTests : PluginTest
     {
         World();
         ZNetScene.instance.Spawn("TreasureChest_meadows", Demo.Copper + new Vector3(20f, 0f, 0f));
-        Assert.Empty(Records.All);
+        Assert.Empty(Things);
         Demo.WalkTo(Demo.Bushes);
         Record bushes = Records.Closest(Demo.Bushes, 12f, "plant:Raspberry");
         Assert.Equal(3, bushes.Count);
@@ -134,7 +136,7 @@ public class StartTests : PluginTest
         scene.Load(placed);
         Demo.WalkTo(at);
         Demo.Wait(1);
-        Assert.Equal(new[] { at.z + 49f }, Records.All.Select(record => record.Pos.z));
+        Assert.Equal(new[] { at.z + 49f }, Things.Select(record => record.Pos.z));
     }
 
     [Fact]
@@ -143,10 +145,10 @@ public class StartTests : PluginTest
         string dir = Path.Combine(Config, "example");
         string first = RunExample(dir), second = RunExample(dir);
         Assert.Contains("Pins from the records of an earlier run: 0", first);
-        Assert.Contains("Pins from the records of an earlier run: 10", second);
+        Assert.Contains("Pins from the records of an earlier run: 11", second);
         Assert.Contains("Raspberries x3", second);
         string[] records = File.ReadAllLines(Path.Combine(dir, "FentetorAutoMapPins", "Demo_world-7.viking.txt"));
-        Assert.Equal(11, records.Length);
+        Assert.Equal(12, records.Length);
         Assert.True(File.Exists(Path.Combine(dir, "FentetorAutoMapPins", "catalog.txt")));
     }
 
@@ -176,7 +178,7 @@ public class StartTests : PluginTest
         Record chest = Records.Closest(new Vector3(-5f, 0f, 128f), 10f, "chest");
         Assert.True(chest.Deleted && chest.Checked && chest.Emptied);
         Assert.Equal("a b", chest.Label);
-        Assert.Equal(2, Records.All.Count);
+        Assert.Equal(2, Things.Count());
         Assert.Null(Records.Closest(new Vector3(-5f, 0f, 120f), 5f, "chest"));
     }
 
