@@ -11,7 +11,7 @@ Demo.PlayerSettings(config);
 GameObject plugin = Demo.LoadPlugin(config);
 Demo.BuildWorld();
 Demo.Wait(2);
-Console.WriteLine($"Pins from the records of an earlier run: {Minimap.instance.Pins.Count}");
+Console.WriteLine($"Pins once the world has loaded: {Minimap.instance.Pins.Count}");
 
 foreach (Vector3 spot in new[] { Demo.Bushes, Demo.Chest, Demo.Altar, Demo.Hive, Demo.Sap, Demo.Nest, Demo.Copper, Demo.Crypt, Demo.Haldor })
     Demo.WalkTo(spot);

@@ -144,8 +144,8 @@ public class StartTests : PluginTest
     {
         string dir = Path.Combine(Config, "example");
         string first = RunExample(dir), second = RunExample(dir);
-        Assert.Contains("Pins from the records of an earlier run: 0", first);
-        Assert.Contains("Pins from the records of an earlier run: 11", second);
+        Assert.Contains("Pins once the world has loaded: 1", first);
+        Assert.Contains("Pins once the world has loaded: 11", second);
         Assert.Contains("Raspberries x3", second);
         string[] records = File.ReadAllLines(Path.Combine(dir, "FentetorAutoMapPins", "Demo_world-7.viking.txt"));
         Assert.Equal(12, records.Length);
