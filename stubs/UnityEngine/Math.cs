@@ -193,7 +193,8 @@ namespace UnityEngine
         public static float time, deltaTime, unscaledTime, unscaledDeltaTime, realtimeSinceStartup;
         public static float timeScale = 1f;
         public static int frameCount;
-        internal static void Reset() { time = deltaTime = unscaledTime = unscaledDeltaTime = realtimeSinceStartup = 0; timeScale = 1f; frameCount = 0; }
+        // The clocks run on over the whole process, as in one game session (they never go back in Unity).
+        internal static void Reset() { deltaTime = unscaledDeltaTime = 0; timeScale = 1f; }
     }
 
     public static class Screen
