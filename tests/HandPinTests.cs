@@ -110,7 +110,8 @@ public class HandPinTests : PluginTest
         Records.Add(portal);
         MapPins.Refresh(portal);
 
-        var shared = Minimap.UnpackPins(Minimap.instance.GetSharedMapData(null));
+        byte[] lent = Minimap.instance.GetSharedMapData(null);
+        var shared = Minimap.UnpackPins(lent);
         Assert.Contains(shared, p => p.m_name == "$item_raspberries x3" && p.m_type == Minimap.PinType.Icon3);
         Assert.Contains(shared, p => p.m_name == "Home" && p.m_type == Minimap.PinType.Icon4);
         Assert.All(MapPins.Shown.Keys, p => Assert.False(p.m_save));
@@ -126,6 +127,11 @@ public class HandPinTests : PluginTest
         Assert.Equal(2, copper.Count);
         Assert.Equal("Far", Records.OfMember(far.m_uid).Label);
         Assert.Empty(Saved);
+
+        Minimap.instance.AddSharedMapData(lent); // our own pins come back from the table, owned by no one
+        Demo.Wait(1);
+        Assert.DoesNotContain(Saved, p => p.m_type == Minimap.PinType.Icon3);
+        Assert.NotNull(MapPins.PinOf(bushes));
     }
 
     [Fact]
