@@ -238,7 +238,7 @@ namespace AutoMapPins
             Catalog.NewerDefaults = FirstTime("pin defaults 1.2.5");
             Catalog.Bind(Config);
             // Checked once at load. A plugin that appears later in the session changes nothing.
-            Waiting = BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("com.someauthor.valheim.carturmappins");
+            Waiting = BepInEx.Bootstrap.Chainloader.PluginInfos.ContainsKey("com.jekkle.valheim.carturmappins");
             if (Waiting) Logger.LogWarning("Cartur's Map Pins is loaded: Auto Map Pins does nothing this session (remove Cartur's Map Pins).");
             // Patches go in even when Waiting. Only the per-frame work below stops.
             PatchModule(typeof(Tracker));

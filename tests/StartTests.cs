@@ -42,7 +42,7 @@ public class StartTests : PluginTest
     public void StepsBackForASessionWhileTheOtherMapPinsPluginIsLoaded()
     {
         UnityEngine.Object.Destroy(Plugin);
-        Chainloader.PluginInfos["com.someauthor.valheim.carturmappins"] = new BepInEx.PluginInfo();
+        Chainloader.PluginInfos["com.jekkle.valheim.carturmappins"] = new BepInEx.PluginInfo();
         Plugin = Demo.LoadPlugin(Config);
         World();
         Demo.WalkTo(Demo.Altar);
