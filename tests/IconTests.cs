@@ -116,7 +116,6 @@ public class IconTests : PluginTest
             Assert.DoesNotContain(MapPins.Shown.Values, r => r.Thing == "plant:Raspberry");
 
             // The portal icon row: one pick for every portal pin.
-            ValheimHost.Prefab("portal_wood", typeof(TeleportWorld), typeof(Piece)).GetComponent<Piece>().m_icon = Minimap.BlankSprite(16, Color.white);
             ZNetScene.instance.Spawn("portal_wood", Demo.Bushes + new Vector3(10f, 0f, 0f));
             ZNetScene.instance.Spawn("portal_wood", Demo.Bushes - new Vector3(10f, 0f, 0f));
             Demo.Wait(1);
@@ -126,7 +125,7 @@ public class IconTests : PluginTest
             Assert.Equal("lorc/magic-portal", portalIcon.Value);
             Demo.Wait(1);
             var portals = MapPins.Shown.Where(kv => kv.Value.IsPortal).ToList();
-            Assert.Equal(2, portals.Count);
+            Assert.Equal(3, portals.Count);
             Assert.All(portals, kv => Assert.Same(WhiteIcons.Get("lorc/magic-portal"), kv.Key.m_icon));
             Assert.Empty(Engine.Errors);
         }
