@@ -529,7 +529,8 @@ namespace AutoMapPins
             // only one row is edited at a time.
             _editing = ReferenceEquals(_editing, entry) ? null : entry;
             _hexText = null; // drop the half-typed text when another colour is opened
-            if (_editing != null) CustomIcons.Rescan(); // a file saved while the list was elsewhere
+            // A file saved while the list was elsewhere: the pins follow it, as Watch does.
+            if (_editing != null && CustomIcons.Rescan()) MapPins.RefreshAll();
         }
 
         private static Rect Square(float size)

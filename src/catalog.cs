@@ -649,6 +649,8 @@ namespace AutoMapPins
         // scene's prefabs.
         static void Build(ZoneSystem zones, ZNetScene scene)
         {
+            // The drop sets are rebuilt from this build's nests only, vegetation's included.
+            SpawnerDrops.Clear();
             Dictionary<string, Heightmap.Biome> vegetation = new Dictionary<string, Heightmap.Biome>();
             foreach (ZoneSystem.ZoneVegetation entry in zones.m_vegetation)
             {
@@ -689,8 +691,6 @@ namespace AutoMapPins
             // the row for spawners whose creature isn't known
             Thing generic = Add(SpawnerId, "Spawners", "Spawner", Kind.Spawner, Heightmap.Biome.None, true, 0, 6, null);
             generic.Advanced = true;
-            // The drop sets are rebuilt from this build's nests only.
-            SpawnerDrops.Clear();
             // The spawn tables give each creature's biomes.
             Dictionary<string, Heightmap.Biome> creatures = CreatureHomes(zones);
             foreach (string build in Builds)

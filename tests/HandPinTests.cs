@@ -79,6 +79,7 @@ public class HandPinTests : PluginTest
         Demo.WalkTo(Demo.Bushes);
         Vector3 at = Records.Closest(Demo.Bushes, 12f, "plant:Raspberry").Pos;
         Minimap.instance.AddPin(at + new Vector3(-3f, 0f, -6f), Minimap.PinType.Icon0, "Mine", true, false);
+        // A right-click beside the bushes' pin: the game's closest pin (the hand-placed one), then this mod's pick.
         Minimap.PinData pin = Minimap.instance.GetClosestPin(at + new Vector3(1f, 0f, 0f), 10f);
         Assert.True(MapPins.Shown.ContainsKey(pin));
         Minimap.instance.RemovePin(pin);

@@ -166,6 +166,12 @@ public class IconTests : PluginTest
             Assert.Same(CustomIcons.Sprite("Mark"), Berry().m_icon);
             Assert.False(MapPins.Shown[Berry()].Tinted);
             Click(slot.Toggle, "Click to change the colour");
+            // Redrawn while the editor is closed: on the pin as soon as the editor opens.
+            Png(file, 8, 8, i => Grey);
+            File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddMinutes(2));
+            Click(slot.Toggle, "Click to change the colour");
+            Assert.Same(CustomIcons.Sprite("Mark"), Berry().m_icon);
+            Click(slot.Toggle, "Click to change the colour");
 
             slot.Icon.Value = "";
             slot.Color.Value = new Color(0.1f, 0.9f, 0.3f);

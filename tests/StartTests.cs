@@ -115,7 +115,10 @@ public class StartTests : PluginTest
         Demo.WalkTo(Demo.Copper);
         Assert.DoesNotContain(Records.All, record => record.Thing == "chest" && record.Pos.x < -300f);
         Assert.True(Pinned(Only("deposit:deposit_copper")));
-        Assert.Equal("AncientSeed", Only("spawner:enemy_greydwarf").Icon);
+        // Every greydwarf nest drops AncientSeed: the spawner's icon, so the record needs none of its own.
+        Record nest = Only("spawner:enemy_greydwarf");
+        Assert.Null(nest.Icon);
+        Assert.Equal("AncientSeed", MapPins.PinOf(nest).m_icon.name);
     }
 
     [Fact]
@@ -143,7 +146,9 @@ public class StartTests : PluginTest
     public void RecordsAreReadBackByTheNextRunOfTheStart()
     {
         string dir = Path.Combine(Config, "example");
-        string first = RunExample(dir), second = RunExample(dir);
+        string first = RunExample(dir);
+        Assert.Contains("[11 - Ocean]", File.ReadAllText(Path.Combine(dir, WelmeTix.Plugin.Guid + ".cfg")));
+        string second = RunExample(dir);
         Assert.Contains("Pins once the world has loaded: 1", first);
         Assert.Contains("Pins once the world has loaded: 11", second);
         Assert.Contains("Raspberries x3", second);
@@ -199,7 +204,9 @@ public class StartTests : PluginTest
         Minimap.instance.Explore(Demo.Sap, 50f);
         Minimap.instance.Explore(Demo.Morkhalla, 50f);
         Demo.Wait(2);
-        Assert.Equal("spawner:enemy_greydwarf", Records.Closest(Demo.Nest, 20f, null).Thing);
+        Record nest = Records.Closest(Demo.Nest, 20f, null);
+        Assert.Equal("spawner:enemy_greydwarf", nest.Thing);
+        Assert.Equal("AncientSeed", MapPins.PinOf(nest).m_icon.name);
         Assert.Single(Records.All, record => record.Thing == "plant:Raspberry");
         Assert.DoesNotContain(Records.All, record => record.Thing == "deposit:deposit_copper");
         Assert.False(Only("place:Eikthyrnir").Deleted);

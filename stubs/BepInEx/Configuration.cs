@@ -181,8 +181,8 @@ namespace BepInEx.Configuration
                 _orphans.Remove(definition);
                 try { entry.SetSerializedValue(saved); } catch (Exception) { /* a value that cannot be read keeps the default */ }
             }
-            // Unlike BepInEx, a Bind does not write the file (thousands of binds would each rewrite it): the next
-            // change or Save() writes it with every setting.
+            // As in BepInEx, a new setting is written to the file at once.
+            if (SaveOnConfigSet) Save();
             return entry;
         }
 

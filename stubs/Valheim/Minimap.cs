@@ -181,7 +181,8 @@ public class Minimap : MonoBehaviour
         foreach (PinData pin in m_pins)
         {
             float d = Utils.DistanceXZ(pos, pin.m_pos);
-            if (d < radius && d < bestDistance
+            // The game picks among saved pins only; a mod's unsaved pins are not its own.
+            if (pin.m_save && d < radius && d < bestDistance
                 && (!mustBeVisible || (pin.m_uiElement != null && pin.m_uiElement.gameObject.activeInHierarchy)))
             {
                 best = pin;
