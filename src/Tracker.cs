@@ -335,7 +335,8 @@ internal static class Tracker
         Pickable pickable = thing.Kind == Kind.Plant && candidate.View != null ? candidate.View.GetComponent<Pickable>() : null;
         if (pickable != null && !string.IsNullOrEmpty(pickable.m_overrideName)) record.Label = pickable.m_overrideName;
 
-        // A place that already has a pin of yours nearby is hidden; a boss altar keeps its pin beside the game's boss pin.
+        // A place that already has a pin of yours nearby is hidden; a boss altar keeps its pin beside
+        // the game's boss pin.
         if (thing.Kind == Kind.Place && MapPins.OtherPinNear(at, 25f, bossPins: !Catalog.IsBoss(thing))) record.Deleted = true;
 
         Records.Add(record);

@@ -193,8 +193,8 @@ namespace AutoMapPins
         };
 
         /// <summary>
-        /// The icon a thing uses: the one listed for its id, else the first word found in its id,
-        /// else the one for its kind.
+        /// The icon a thing uses: the one listed for its id, else the catalog's (Catalog.WhiteIconOf),
+        /// else the first word found in its id, else the one for its kind.
         /// </summary>
         internal static string NameFor(Thing thing)
         {

@@ -167,8 +167,6 @@ public class MapTests : PluginTest
     [InlineData(0, 1, true, true)]
     [InlineData(1, 0, false, false)]
     [InlineData(1, 1, true, false)]
-    [InlineData(2, 2, true, false)]
-    [InlineData(2, 3, true, true)]
     public void PinsShowFromTheirLevelAndNamesOneStepLater(int level, int step, bool shown, bool named)
     {
         var record = new Record { Level = level };

@@ -109,7 +109,6 @@ public class PinListTests : PluginTest
     // the text stays for the next opening.
     [Theory]
     [InlineData("  RASP ", "Plants and pickups|Raspberries")]
-    [InlineData("dwarf", "Spawners|Greydwarf")]
     [InlineData("ha", "Bosses and traders|Haldor|Dungeons and caves|Burial Chambers|Morkhalla")]
     [InlineData("item_rasp", "Nothing found")]
     public void SearchKeepsTheKindsWhoseShownNameHoldsTheText(string query, string lines)

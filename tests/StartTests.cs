@@ -122,6 +122,19 @@ public class StartTests : PluginTest
     }
 
     [Fact]
+    public void SpawnersBesideALairArePinnedOnlyWithTheLairSwitch()
+    {
+        World();
+        Vector3 beside = Demo.Crypt + new Vector3(15f, 0f, 0f);
+        ZNetScene.instance.Spawn("Spawner_GreydwarfNest", beside);
+        Demo.WalkTo(beside);
+        Record nest = Records.Closest(beside, 1f, "spawner:enemy_greydwarf");
+        Assert.False(Pinned(nest));
+        Plugin.GetComponent<WelmeTix.Plugin>().Config.Bind("01 - General", "Spawners at dungeons and camps", false).Value = true;
+        Assert.True(Pinned(nest));
+    }
+
+    [Fact]
     public void DiscoversInRadiusButNotInsideCropsBasesOrInteriorsNorWhatPlayersPlaced()
     {
         World();
@@ -168,6 +181,24 @@ public class StartTests : PluginTest
         return output;
     }
 
+    // Another character in the same world, and the same character in another world, start with none of the
+    // first's records and write their own file; back in the first, its records are read again.
+    [Fact]
+    public void RecordsAreKeptPerWorldAndCharacter()
+    {
+        World();
+        Demo.WalkTo(Demo.Bushes);
+        Game.instance.m_playerProfile = new PlayerProfile("other", "Player", 1);
+        Demo.Wait(1);
+        Assert.Empty(Things);
+        World("Other world");
+        Assert.Empty(Things);
+        World();
+        Assert.NotNull(Records.Closest(Demo.Bushes, 12f, "plant:Raspberry"));
+        Assert.Equal(new[] { "Demo_world-7.other.txt", "Demo_world-7.viking.txt", "Other_world-7.viking.txt" },
+            Directory.GetFiles(Records.Folder, "*-7.*.txt").Select(Path.GetFileName).Order());
+    }
+
     [Fact]
     public void SavesEveryTwentySecondsInTheRecordFormat()
     {
@@ -188,7 +219,7 @@ public class StartTests : PluginTest
     }
 
     [Fact]
-    public void WorldLoadNamesSpawnersMergesDoublesPrunesAndPinsWhatTheMapKnows()
+    public void WorldLoadNamesSpawnersRegroupsAndForgetsMergesDoublesPrunesAndPinsWhatTheMapKnows()
     {
         Directory.CreateDirectory(Records.Folder);
         File.WriteAllLines(Path.Combine(Records.Folder, "Demo_world-7.viking.txt"), new[]
@@ -198,6 +229,9 @@ public class StartTests : PluginTest
             $"plant:Raspberry\t1\t{Demo.Bushes.x + 5f}\t30\t{Demo.Bushes.z}\t1\t\t0\t\t\t",
             "deposit:deposit_copper\t8\t-600\t30\t200\t1\t\t0\t\t\t",
             $"place:Eikthyrnir\t1\t{Demo.Altar.x}\t30\t{Demo.Altar.z}\t1\tD\t0\t\t\t",
+            "place:Crypt3\t2\t-600\t30\t-250\t1\t\t0\t\t\t",
+            "plant:Gone\t1\t50\t30\t50\t1\t\t0\t\t\t",
+            "portal\t1\t1500\t30\t1500\t1\t\t0\tFar\t\t",
         });
         File.WriteAllLines(Path.Combine(Records.Folder, "Demo_world-7.viking.hand-pins.txt"), new[] { $"Icon3\t{Demo.Altar.x + 3f}\t30\t{Demo.Altar.z}\t0\t0\tmine" });
         Demo.BuildWorld();
@@ -210,6 +244,9 @@ public class StartTests : PluginTest
         Assert.Single(Records.All, record => record.Thing == "plant:Raspberry");
         Assert.DoesNotContain(Records.All, record => record.Thing == "deposit:deposit_copper");
         Assert.False(Only("place:Eikthyrnir").Deleted);
+        Assert.NotNull(Records.Closest(new Vector3(-600f, 30f, -250f), 1f, "place:Crypt"));
+        Assert.DoesNotContain(Records.All, record => record.Thing == "plant:Gone");
+        Assert.Contains(Records.All, record => record.IsPortal && record.Label == "Far");
         Assert.True(File.Exists(Path.Combine(Records.Folder, "Demo_world-7.viking.uncovered")));
         Assert.True(Pinned(Only("built:piece_sapcollector")));
         Assert.True(Pinned(Only("place:MorkBorg")));
