@@ -91,7 +91,6 @@ namespace FentetorCore
                 try { gameObject.AddComponent(module.Module); }
                 finally { Loading = null; }
             }
-            Config.Save(); // the file then lists the settings bound at load
         }
 
         protected virtual void OnDestroy()
