@@ -52,9 +52,9 @@ namespace AutoMapPins
                     !float.TryParse(f[3], NumberStyles.Float, inv, out y))
                     continue;
 
-                // Fields 1 to 3 are stored in the order x, z, y and go into the Vector3 in that
-                // order unchanged.
-                Vector3 pos = new Vector3(x, z, y);
+                // Fields 1 to 3 are stored in the order x, z, y; the height y is the Vector3's
+                // second axis.
+                Vector3 pos = new Vector3(x, y, z);
                 string token = f[4], name = f[5];
                 // A game pin matches when it is saved, lies within 1 unit on the ground plane and
                 // carries either the raw key or the shown name.

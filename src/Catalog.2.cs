@@ -299,6 +299,8 @@ namespace AutoMapPins
         static void Build(ZoneSystem zones, ZNetScene scene)
         {
             var homes = new Dictionary<string, Heightmap.Biome>();
+            // a single entry stands for spawners with no creature of their own
+            Add(SpawnerId, "Spawners", "Spawner", Kind.Spawner, Heightmap.Biome.None, true, 0f, 6f, null);
             foreach (var entry in zones.m_vegetation)
             {
                 if (entry == null || entry.m_prefab == null) continue;
@@ -315,8 +317,6 @@ namespace AutoMapPins
             // except the ocean.
             if (Chainloader.PluginInfos.ContainsKey("randyknapp.mods.epicloot"))
                 Add(MapChestId, "Treasure map chests", "Treasure map chest", Kind.Chest, AllBiomes & ~Heightmap.Biome.Ocean, true, 0f, 3f, "piece_chest_wood");
-            // a single entry stands for spawners with no creature of their own
-            Add(SpawnerId, "Spawners", "Spawner", Kind.Spawner, Heightmap.Biome.None, true, 0f, 6f, null);
             var creatures = CreatureHomes(zones);
             // built pieces worth a pin are asked for by name
             foreach (var name in Builds)

@@ -41,13 +41,13 @@ namespace AutoMapPins
             thing.Icon = Find(thing.IconItem) ?? PinSprite(thing.Kind == Kind.Portal
                 ? Minimap.PinType.Icon4 : Minimap.PinType.Icon3);
             // Marked as tried even when no icon turned up, so the settings screen does not search
-            // again every frame.
-            thing.IconTried = true;
+            // again every frame; before the item database exists it is left for that retry.
+            thing.IconTried = ObjectDB.instance != null;
 
             // A colour already known is kept; the sampled one only fills the gap.
             if (thing.ColorKnown) return;
             thing.AutoColor = Average(thing.Icon);
-            thing.ColorKnown = true;
+            thing.ColorKnown = thing.IconTried;
         }
 
         internal static Sprite Find(string name)
@@ -245,10 +245,9 @@ namespace AutoMapPins
 
             // The object database may not exist yet when the thing was first prepared, so the icon
             // lookup is retried here once it does.
-            if (thing.Icon == null && !thing.IconTried && ObjectDB.instance != null)
+            if (!thing.IconTried && ObjectDB.instance != null)
             {
-                thing.IconTried = true;
-                thing.Icon = Find(thing.IconItem);
+                Prepare(thing);
             }
 
             ConfigEntry<Color> colorEntry = slot.Color;

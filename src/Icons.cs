@@ -469,11 +469,11 @@ namespace AutoMapPins
             Rect first = Square(24f);
             Sprite as_is = AsIs(thing, choice);
             Draw(first, as_is, tinted ? new Color(1f, 1f, 1f, 0.35f) : Color.white);
-            Hovered(first, as_is, Color.white, GameChoice);
+            Hovered(first, as_is, Color.white, entry.Definition + GameChoice);
             Rect second = Square(24f);
             Sprite in_one_colour = WhiteFor(thing, choice);
             Draw(second, in_one_colour, tinted ? shade : new Color(shade.r, shade.g, shade.b, 0.35f));
-            Hovered(second, in_one_colour, new Color(shade.r, shade.g, shade.b, 1f), "white");
+            Hovered(second, in_one_colour, new Color(shade.r, shade.g, shade.b, 1f), entry.Definition + "white");
             GUIContent open = new GUIContent("", "Click to change the colour and the icon");
             // A single | so both buttons run in every event; || would skip the second whenever the
             // first returns true.

@@ -652,6 +652,9 @@ namespace AutoMapPins
             // The drop sets are rebuilt from this build's nests only, vegetation's included.
             SpawnerDrops.Clear();
             Dictionary<string, Heightmap.Biome> vegetation = new Dictionary<string, Heightmap.Biome>();
+            // the row for spawners whose creature isn't known, there before vegetation's spawners
+            Thing generic = Add(SpawnerId, "Spawners", "Spawner", Kind.Spawner, Heightmap.Biome.None, true, 0, 6, null);
+            generic.Advanced = true;
             foreach (ZoneSystem.ZoneVegetation entry in zones.m_vegetation)
             {
                 if (entry == null || entry.m_prefab == null)
@@ -688,9 +691,6 @@ namespace AutoMapPins
             {
                 Add(MapChestId, "Treasure map chests", "Treasure map chest", Kind.Chest, AllBiomes & ~Heightmap.Biome.Ocean, true, 0, 3, "piece_chest_wood");
             }
-            // the row for spawners whose creature isn't known
-            Thing generic = Add(SpawnerId, "Spawners", "Spawner", Kind.Spawner, Heightmap.Biome.None, true, 0, 6, null);
-            generic.Advanced = true;
             // The spawn tables give each creature's biomes.
             Dictionary<string, Heightmap.Biome> creatures = CreatureHomes(zones);
             foreach (string build in Builds)

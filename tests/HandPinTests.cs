@@ -140,10 +140,10 @@ public class HandPinTests : PluginTest
     {
         File.WriteAllLines(Path.Combine(Config, "com.jekkle.valheim.carturmappins.Demo world-7.viking.pins.txt"), new[]
         {
-            "Chest|240|30|0|$carturpins_chest|Chest",
-            "Ore:Copper|-400|31|10|$carturpins_ore|Copper",
-            "Dungeon:Crypt|-520|33|20|$carturpins_dungeon|Crypt",
-            "Home|10|30|10|$carturpins_home|My house",
+            "Chest|240|0|30|$carturpins_chest|Chest",
+            "Ore:Copper|-400|10|31|$carturpins_ore|Copper",
+            "Dungeon:Crypt|-520|20|33|$carturpins_dungeon|Crypt",
+            "Home|10|10|30|$carturpins_home|My house",
         });
         Demo.BuildWorld();
         Minimap.instance.AddPin(Demo.Chest, Minimap.PinType.Icon2, "$carturpins_chest", true, true);
