@@ -122,7 +122,7 @@ internal static class CustomIcons
                 {
                     continue;
                 }
-                Icon image = Read(file, name, stamp);
+                Icon loaded = Read(file, name, stamp);
                 // The old icon is dropped even when the new file fails to read, so a broken
                 // replacement removes the icon.
                 if (old != null)
@@ -131,9 +131,9 @@ internal static class CustomIcons
                     ByName.Remove(name);
                     changed = true;
                 }
-                if (image != null)
+                if (loaded != null)
                 {
-                    ByName[name] = image;
+                    ByName[name] = loaded;
                     changed = true;
                 }
             }
@@ -197,8 +197,7 @@ internal static class CustomIcons
             // The pivot is at the centre, at 100 pixels per unit.
             Sprite sprite = UnityEngine.Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), new Vector2(0.5f, 0.5f), 100f);
             sprite.name = name;
-            Icon result = new Icon { Sprite = sprite, Plain = Colourless(pixels), Stamp = stamp };
-            return result;
+            return new Icon { Sprite = sprite, Plain = Colourless(pixels), Stamp = stamp };
         }
         catch (Exception ex)
         {

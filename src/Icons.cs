@@ -273,18 +273,18 @@ namespace AutoMapPins
                 Sprite item = Own(choice.Substring(ItemChoice.Length));
                 if (item != null) return Shown(thing, item);
             }
-            bool custom;
-            Sprite own = CustomIcons.Get(choice, out custom);
+            bool plain;
+            Sprite own = CustomIcons.Get(choice, out plain);
             if (own != null)
             {
-                // tinted follows the custom flag: such icons are drawn in the pin's colour and get
+                // tinted follows the plain flag: such icons are drawn in the pin's colour and get
                 // no boss outline.
-                tinted = custom;
-                return custom ? own : Shown(thing, own);
+                tinted = plain;
+                return plain ? own : Shown(thing, own);
             }
 
-            Sprite reminded = WhiteIcons.Get(choice);
-            if (reminded != null) { tinted = true; return reminded; }
+            Sprite whiteIcon = WhiteIcons.Get(choice);
+            if (whiteIcon != null) { tinted = true; return whiteIcon; }
 
             // Spawners keep their game picture even in the white style.
             if ((!Plugin.WhiteStyle || thing.Kind == Kind.Spawner) && GameIcon(thing) != null)
@@ -300,9 +300,9 @@ namespace AutoMapPins
         // thing's kind's white icon, or a white copy of its game picture.
         private static Sprite WhiteFor(Thing thing, string choice)
         {
-            bool custom;
-            Sprite own = CustomIcons.Get(choice, out custom);
-            return (custom ? own : null) ?? WhiteIcons.Get(choice) ?? WhiteIcons.For(thing) ?? White(GameIcon(thing));
+            bool plain;
+            Sprite own = CustomIcons.Get(choice, out plain);
+            return (plain ? own : null) ?? WhiteIcons.Get(choice) ?? WhiteIcons.For(thing) ?? White(GameIcon(thing));
         }
 
         // The picture as it came: the chosen item, a coloured custom icon, or the game's own.
@@ -313,9 +313,9 @@ namespace AutoMapPins
                 Sprite item = Own(choice.Substring(ItemChoice.Length));
                 if (item != null) return item;
             }
-            bool custom;
-            Sprite own = CustomIcons.Get(choice, out custom);
-            return own != null && !custom ? own : GameIcon(thing);
+            bool plain;
+            Sprite own = CustomIcons.Get(choice, out plain);
+            return own != null && !plain ? own : GameIcon(thing);
         }
 
         // The icon portals are drawn with: the chosen one, else the portal's own picture with
@@ -323,12 +323,12 @@ namespace AutoMapPins
         internal static Sprite PortalIcon(Record record, out bool tinted)
         {
             tinted = false;
-            bool custom;
-            Sprite own = CustomIcons.Get(Plugin.PortalIcon, out custom);
-            if (own != null) { tinted = custom; return own; }
+            bool plain;
+            Sprite own = CustomIcons.Get(Plugin.PortalIcon, out plain);
+            if (own != null) { tinted = plain; return own; }
 
-            Sprite reminded = WhiteIcons.Get(Plugin.PortalIcon);
-            if (reminded != null) { tinted = true; return reminded; }
+            Sprite whiteIcon = WhiteIcons.Get(Plugin.PortalIcon);
+            if (whiteIcon != null) { tinted = true; return whiteIcon; }
 
             // With no record, as in the settings row, the wooden portal's picture is used.
             Sprite mine = record != null ? PortalLink.OwnIcon(record) : null;
@@ -453,8 +453,8 @@ namespace AutoMapPins
             }
 
             ConfigEntry<Color> color = slot.Color;
-            ConfigEntry<string> name = slot.Icon;
-            string choice = name?.Value;
+            ConfigEntry<string> icon = slot.Icon;
+            string choice = icon?.Value;
             Color shade = color != null ? color.Value : thing.AutoColor;
             bool tinted;
             // Called only for tinted, which says which of the two pictures below is in use; the
@@ -467,13 +467,13 @@ namespace AutoMapPins
             // Two pictures: the one as the game has it, and the one in the pin's colour;
             // the one in use is drawn bright, the other faded.
             Rect first = Square(24f);
-            Sprite as_is = AsIs(thing, choice);
-            Draw(first, as_is, tinted ? new Color(1f, 1f, 1f, 0.35f) : Color.white);
-            Hovered(first, as_is, Color.white, entry.Definition + GameChoice);
+            Sprite asIs = AsIs(thing, choice);
+            Draw(first, asIs, tinted ? new Color(1f, 1f, 1f, 0.35f) : Color.white);
+            Hovered(first, asIs, Color.white, entry.Definition + GameChoice);
             Rect second = Square(24f);
-            Sprite in_one_colour = WhiteFor(thing, choice);
-            Draw(second, in_one_colour, tinted ? shade : new Color(shade.r, shade.g, shade.b, 0.35f));
-            Hovered(second, in_one_colour, new Color(shade.r, shade.g, shade.b, 1f), entry.Definition + "white");
+            Sprite inOneColour = WhiteFor(thing, choice);
+            Draw(second, inOneColour, tinted ? shade : new Color(shade.r, shade.g, shade.b, 0.35f));
+            Hovered(second, inOneColour, new Color(shade.r, shade.g, shade.b, 1f), entry.Definition + "white");
             GUIContent open = new GUIContent("", "Click to change the colour and the icon");
             // A single | so both buttons run in every event; || would skip the second whenever the
             // first returns true.
@@ -486,7 +486,7 @@ namespace AutoMapPins
             if (ReferenceEquals(_editing, entry))
             {
                 if (color != null) DrawColor(color, thing.AutoColor);
-                if (name != null) DrawPicker(name, shade, GameIcon(thing));
+                if (icon != null) DrawPicker(icon, shade, GameIcon(thing));
             }
             GUILayout.EndVertical();
             DrawPreview();
@@ -510,9 +510,8 @@ namespace AutoMapPins
             Hovered(box, shown, tinted ? Plugin.PortalColor : Color.white, "portal");
             if (GUI.Button(box, new GUIContent("", "Click to pick another icon"), GUIStyle.none))
                 Toggle(entry);
-            bool customPortal;
             GUILayout.Label((WhiteIcons.Get(config.Value) != null
-                    || CustomIcons.Get(config.Value, out customPortal) != null)
+                    || CustomIcons.Get(config.Value, out _) != null)
                 ? IconTitle(config.Value)
                 : "Each portal's own (or Portal List's)");
             GUILayout.EndHorizontal();
@@ -624,7 +623,7 @@ namespace AutoMapPins
         {
             // A null value counts as Auto, which is the empty string.
             string now = entry.Value ?? "";
-            IList<string> reminders = WhiteIcons.All;
+            IList<string> whiteIcons = WhiteIcons.All;
             string edited = now;
 
             GUILayout.BeginHorizontal();
@@ -645,12 +644,12 @@ namespace AutoMapPins
                 GUILayout.BeginHorizontal();
                 for (int j = i; j < Mathf.Min(i + 10, GamePicks.Length); j++)
                 {
-                    Sprite box = Own(GamePicks[j]);
-                    if (box == null) continue;
+                    Sprite icon = Own(GamePicks[j]);
+                    if (icon == null) continue;
 
                     Rect rect = Cell(28f, now == ItemChoice + GamePicks[j]);
-                    Draw(rect, box, Color.white);
-                    Hovered(rect, box, Color.white, "pick:" + GamePicks[j]);
+                    Draw(rect, icon, Color.white);
+                    Hovered(rect, icon, Color.white, "pick:" + GamePicks[j]);
                     if (GUI.Button(rect, new GUIContent("", GamePicks[j]), GUIStyle.none))
                         edited = ItemChoice + GamePicks[j];
                 }
@@ -675,8 +674,8 @@ namespace AutoMapPins
                 GUILayout.BeginHorizontal();
                 for (int j = i; j < Mathf.Min(i + 10, mine.Count); j++)
                 {
-                    Sprite box = CustomIcons.Sprite(mine[j]);
-                    if (box == null) continue;
+                    Sprite icon = CustomIcons.Sprite(mine[j]);
+                    if (icon == null) continue;
 
                     string name = "file:" + mine[j];
                     // Plain custom icons are shown in the pin's colour and the others in their own
@@ -685,25 +684,25 @@ namespace AutoMapPins
                         ? new Color(tint.r, tint.g, tint.b, 1f)
                         : Color.white;
                     Rect rect = Cell(28f, now == name);
-                    Draw(rect, box, tinted);
-                    Hovered(rect, box, tinted, "pick:" + name);
+                    Draw(rect, icon, tinted);
+                    Hovered(rect, icon, tinted, "pick:" + name);
                     if (GUI.Button(rect, new GUIContent("", mine[j]), GUIStyle.none)) edited = name;
                 }
                 GUILayout.FlexibleSpace();
                 GUILayout.EndHorizontal();
             }
 
-            for (int i = 0; i < reminders.Count; i += 10)
+            for (int i = 0; i < whiteIcons.Count; i += 10)
             {
                 GUILayout.BeginHorizontal();
-                for (int j = i; j < Mathf.Min(i + 10, reminders.Count); j++)
+                for (int j = i; j < Mathf.Min(i + 10, whiteIcons.Count); j++)
                 {
-                    Rect rect = Cell(28f, now == reminders[j]);
-                    Sprite reminder = WhiteIcons.Get(reminders[j]);
-                    Draw(rect, reminder, new Color(tint.r, tint.g, tint.b, 1f));
-                    Hovered(rect, reminder, new Color(tint.r, tint.g, tint.b, 1f), "pick:" + reminders[j]);
-                    if (GUI.Button(rect, new GUIContent("", IconTitle(reminders[j])), GUIStyle.none))
-                        edited = reminders[j];
+                    Rect rect = Cell(28f, now == whiteIcons[j]);
+                    Sprite whiteIcon = WhiteIcons.Get(whiteIcons[j]);
+                    Draw(rect, whiteIcon, new Color(tint.r, tint.g, tint.b, 1f));
+                    Hovered(rect, whiteIcon, new Color(tint.r, tint.g, tint.b, 1f), "pick:" + whiteIcons[j]);
+                    if (GUI.Button(rect, new GUIContent("", IconTitle(whiteIcons[j])), GUIStyle.none))
+                        edited = whiteIcons[j];
                 }
                 GUILayout.FlexibleSpace();
                 GUILayout.EndHorizontal();

@@ -166,11 +166,11 @@ namespace AutoMapPins
             Heightmap.Biome biome = FirstBiome(thing);
             // The icon is prepared only once per kind.
             if (!thing.IconTried) Icons.Prepare(thing);
-            Sprite sprite = Icons.Resolve(thing, biome, false, null, out bool opaque);
+            Sprite sprite = Icons.Resolve(thing, biome, false, null, out bool tinted);
             image.sprite = sprite;
-            // No picture: a faint placeholder. An opaque one takes the kind's colour in that biome,
+            // No picture: a faint placeholder. A tinted one takes the kind's colour in that biome,
             // any other keeps its own colours.
-            image.color = sprite == null ? new Color(0f, 0f, 0f, 0.3f) : opaque ? Opaque(Catalog.ColorOf(biome, thing)) : Color.white;
+            image.color = sprite == null ? new Color(0f, 0f, 0f, 0.3f) : tinted ? Opaque(Catalog.ColorOf(biome, thing)) : Color.white;
         }
 
         /// <summary>
