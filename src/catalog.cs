@@ -409,28 +409,28 @@ namespace AutoMapPins
                 }
                 string[] f = line.Split('\t');
                 Kind kind;
-                int learned;
+                int biomes;
                 float respawn, spacing;
                 // A row needs at least ten fields: id, name, label, kind, biomes, on, respawn,
                 // spacing, icon and colour. Rows that are short or fail to parse are skipped
                 // without notice. The eleventh field, learned biomes, is optional.
                 if (f.Length >= 10 && Enum.TryParse(f[3], out kind)
-                    && int.TryParse(f[4], NumberStyles.Integer, inv, out learned)
+                    && int.TryParse(f[4], NumberStyles.Integer, inv, out biomes)
                     && float.TryParse(f[6], NumberStyles.Float, inv, out respawn)
                     && float.TryParse(f[7], NumberStyles.Float, inv, out spacing))
                 {
-                    string renamed;
+                    string newName;
                     // A renamed place takes the new name as both name and label, and is forced on.
-                    bool kept = Renamed.TryGetValue(f[0], out renamed);
+                    bool isRenamed = Renamed.TryGetValue(f[0], out newName);
                     Known found;
                     // A mod place whose table name differs from the cached name is taken wholly
                     // from the table: name, label, on and icon. Its cached colour is not restored.
-                    Known pick = !kept && kind == Kind.Place && f[0].StartsWith("place:", StringComparison.Ordinal)
+                    Known pick = !isRenamed && kind == Kind.Place && f[0].StartsWith("place:", StringComparison.Ordinal)
                         && ModPlaces.TryGetValue(f[0].Substring(6), out found) && found.Name != NoTags(f[1]) ? found : null;
-                    string name = kept ? renamed : pick != null ? pick.Name : NoTags(f[1]);
-                    string label = kept ? renamed : pick != null ? pick.Label ?? pick.Name : f[2];
-                    bool on = kept || (pick != null ? pick.On : f[5] == "1");
-                    Thing thing = Add(f[0], name, label, kind, (Heightmap.Biome)learned, on, respawn, spacing,
+                    string name = isRenamed ? newName : pick != null ? pick.Name : NoTags(f[1]);
+                    string label = isRenamed ? newName : pick != null ? pick.Label ?? pick.Name : f[2];
+                    bool on = isRenamed || (pick != null ? pick.On : f[5] == "1");
+                    Thing thing = Add(f[0], name, label, kind, (Heightmap.Biome)biomes, on, respawn, spacing,
                         pick != null ? pick.Icon : f[8].Length > 0 ? f[8] : null);
                     Color shown;
                     // The colour is stored as six hex digits without '#' and without alpha, so '#'
@@ -440,10 +440,10 @@ namespace AutoMapPins
                         thing.AutoColor = shown;
                         thing.ColorKnown = true;
                     }
-                    int more;
-                    if (f.Length > 10 && int.TryParse(f[10], NumberStyles.Integer, inv, out more))
+                    int learned;
+                    if (f.Length > 10 && int.TryParse(f[10], NumberStyles.Integer, inv, out learned))
                     {
-                        thing.Learned = (Heightmap.Biome)more;
+                        thing.Learned = (Heightmap.Biome)learned;
                     }
                     ApplyKnown(thing);
                     // Set after ApplyKnown, which would otherwise leave it as read from the
@@ -906,22 +906,22 @@ namespace AutoMapPins
             {
                 creatures.TryGetValue(creature.name, out biome);
             }
-            GameObject drop = creature.GetComponent<CharacterDrop>()?.m_drops?.Select(entry => entry?.m_prefab).FirstOrDefault(p => p != null && p.name.StartsWith("Trophy", StringComparison.Ordinal));
+            GameObject trophy = creature.GetComponent<CharacterDrop>()?.m_drops?.Select(entry => entry?.m_prefab).FirstOrDefault(p => p != null && p.name.StartsWith("Trophy", StringComparison.Ordinal));
             // The id drops the leading '$' from the creature token, so "$enemy_x" becomes
             // "spawner:enemy_x". Every nest of one creature shares one row.
             Thing spawner = Add("spawner:" + enemy.TrimStart('$'), Localized(enemy, Pretty(creature.name)) + " spawner", enemy, Kind.Spawner,
                 biome, !TameCreatures.Contains(enemy), 0, 20, null);
             // Add reset IconItem to null on this build's first sighting. The first trophy found
             // wins, and later nests of the same creature keep it.
-            if (spawner.IconItem == null && drop != null)
+            if (spawner.IconItem == null && trophy != null)
             {
-                spawner.IconItem = drop.name;
+                spawner.IconItem = trophy.name;
             }
             ByPrefab[hash] = spawner;
-            string yield = DropOf(prefab);
-            if (yield != null)
+            string nestDrop = DropOf(prefab);
+            if (nestDrop != null)
             {
-                NestDrop[hash] = yield;
+                NestDrop[hash] = nestDrop;
             }
             HashSet<string> drops;
             if (!SpawnerDrops.TryGetValue(spawner, out drops))
@@ -930,7 +930,7 @@ namespace AutoMapPins
             }
             // "" is recorded for a nest with no drop, so SpawnerIcons can tell that apart from
             // every nest sharing one drop.
-            drops.Add(yield ?? "");
+            drops.Add(nestDrop ?? "");
         }
 
         static void AddPickup(GameObject prefab, Pickable pickable, Heightmap.Biome biome)
@@ -946,8 +946,8 @@ namespace AutoMapPins
             {
                 Homes.TryGetValue(item.name, out biome);
             }
-            string found = item.m_itemData.m_shared.m_name;
-            Thing thing = Add("plant:" + item.name, Localized(found, Pretty(item.name)), found, Kind.Plant, biome, true, pickable.m_respawnTimeMinutes, 12, item.name);
+            string token = item.m_itemData.m_shared.m_name;
+            Thing thing = Add("plant:" + item.name, Localized(token, Pretty(item.name)), token, Kind.Plant, biome, true, pickable.m_respawnTimeMinutes, 12, item.name);
             ByPrefab[prefab.name.GetStableHashCode()] = thing;
             Named(pickable.m_overrideName, thing);
         }
@@ -956,8 +956,8 @@ namespace AutoMapPins
         static void AddDeposit(GameObject prefab, Heightmap.Biome biome, bool insideLocations)
         {
             GameObject fractured;
-            string private_;
-            ItemDrop drop = NotableDrop(prefab, out private_, out fractured);
+            string depositName;
+            ItemDrop drop = NotableDrop(prefab, out depositName, out fractured);
             if (drop == null || Minor.Contains(drop.name))
             {
                 return;
@@ -972,9 +972,9 @@ namespace AutoMapPins
             // A "$piece_" name gives the id from the token, so "$piece_x" becomes "deposit:x" (7
             // is the length of "$piece_"). Differently named rocks with the same drop stay
             // separate rows, while unnamed ones are grouped by their drop.
-            bool name = private_ != null && private_.StartsWith("$piece_", StringComparison.Ordinal);
-            Thing thing = Add("deposit:" + (name ? private_.Substring(7) : drop.name), Localized(name ? private_ : drop.m_itemData.m_shared.m_name, Pretty(drop.name)),
-                string.IsNullOrEmpty(private_) ? drop.m_itemData.m_shared.m_name : private_, Kind.Deposit,
+            bool isPieceToken = depositName != null && depositName.StartsWith("$piece_", StringComparison.Ordinal);
+            Thing thing = Add("deposit:" + (isPieceToken ? depositName.Substring(7) : drop.name), Localized(isPieceToken ? depositName : drop.m_itemData.m_shared.m_name, Pretty(drop.name)),
+                string.IsNullOrEmpty(depositName) ? drop.m_itemData.m_shared.m_name : depositName, Kind.Deposit,
                 biome, !Minor.Contains(drop.name), 0, 10, drop.name);
             ByPrefab[prefab.name.GetStableHashCode()] = thing;
             if (fractured != null)
@@ -1004,7 +1004,7 @@ namespace AutoMapPins
             DropTable table = null;
             MineRock5 rock = prefab.GetComponent<MineRock5>();
             MineRock simple = prefab.GetComponent<MineRock>();
-            DropOnDestroyed maybe = prefab.GetComponent<DropOnDestroyed>();
+            DropOnDestroyed dropper = prefab.GetComponent<DropOnDestroyed>();
             if (rock != null)
             {
                 table = rock.m_dropItems;
@@ -1015,9 +1015,9 @@ namespace AutoMapPins
                 table = simple.m_dropItems;
                 name = simple.m_name;
             }
-            else if (maybe != null && prefab.GetComponent<Destructible>() != null)
+            else if (dropper != null && prefab.GetComponent<Destructible>() != null)
             {
-                table = maybe.m_dropWhenDestroyed;
+                table = dropper.m_dropWhenDestroyed;
             }
             if (table?.m_drops == null)
             {
@@ -1233,22 +1233,22 @@ namespace AutoMapPins
                 new ConfigDescription("Colour of the " + thing.Name.ToLowerInvariant() + " pin in the " + BiomeName(biome) + " with the white icon style.",
                 null, new ConfigurationManagerAttributes { IsAdvanced = true }));
             // Changed defaults are applied to existing settings.
-            bool applied;
+            bool changed;
             // The key has the form "<biome enum name>|<thing id>", for example
             // "Meadows|place:Crypt". When the entry is present, the setting is forced to the
             // listed value in either direction.
-            if (NewDefaults && Defaults.Changed.TryGetValue(biome.ToString() + "|" + thing.Id, out applied) && toggle.Value != applied)
+            if (NewDefaults && Defaults.Changed.TryGetValue(biome.ToString() + "|" + thing.Id, out changed) && toggle.Value != changed)
             {
-                toggle.Value = applied;
+                toggle.Value = changed;
             }
-            bool last;
+            bool changedLater;
             // Unlike the step above, this one only turns settings on. A setting the user has on is
             // never switched off here.
-            if (NewerDefaults && Defaults.ChangedLater.TryGetValue(biome.ToString() + "|" + thing.Id, out last)
-                && !toggle.Value && last)
+            if (NewerDefaults && Defaults.ChangedLater.TryGetValue(biome.ToString() + "|" + thing.Id, out changedLater)
+                && !toggle.Value && changedLater)
             {
                 // a later change only switches settings back on
-                toggle.Value = last;
+                toggle.Value = changedLater;
             }
             // The handlers are attached only after the default adjustments above. Values forced
             // there therefore raise no Changed event.
