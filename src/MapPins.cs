@@ -312,8 +312,8 @@ namespace AutoMapPins
             }
             long now = ZNet.instance != null ? ZNet.instance.GetTime().Ticks : 0;
             bool large = map.m_mode == Minimap.MapMode.Large;
-            int level = MapView.Step(map);
-            if (large) MapView.Merge(map, ByPin.Values, level);
+            int step = MapView.Step(map);
+            if (large) MapView.Merge(map, ByPin.Values, step);
             foreach (var kv in ByPin)
             {
                 var pin = kv.Key;
@@ -324,13 +324,13 @@ namespace AutoMapPins
                 if (pin.m_uiElement == null || pin.m_iconElement == null) continue;
                 // On the large map the merging decides; on the minimap the pin's own
                 // setting and the filter.
-                bool shown = large ? MapView.ShownLarge(r, level) : r.OnMinimap && !MapView.Filtered(r);
+                bool shown = large ? MapView.ShownLarge(r, step) : r.OnMinimap && !MapView.Filtered(r);
                 if (pin.m_uiElement.gameObject.activeSelf != shown)
                     pin.m_uiElement.gameObject.SetActive(shown);
                 // The name shows only where the map view allows it, unless Tidy Pins
                 // handles the names.
                 var title = pin.m_NamePinData?.PinNameGameObject;
-                r.NameOk = shown && large && MapView.NameShown(r, level);
+                r.NameOk = shown && large && MapView.NameShown(r, step);
                 if (title != null && title.activeSelf && !r.NameOk && !TidyPins) title.SetActive(false);
                 MapView.Badge(pin, r, large && shown);
                 if (!shown) continue;
@@ -425,8 +425,8 @@ namespace AutoMapPins
                 if (ByPin.TryGetValue(partner, out var r))
                 {
                     r.NameOk = false;
-                    var text = partner.m_NamePinData?.PinNameGameObject;
-                    if (text != null && text.activeSelf && !TidyPins) text.SetActive(false);
+                    var title = partner.m_NamePinData?.PinNameGameObject;
+                    if (title != null && title.activeSelf && !TidyPins) title.SetActive(false);
                 }
             }
         }

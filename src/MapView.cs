@@ -55,12 +55,9 @@ internal static class MapView
     /// Without Epic Loot its ninth filter is left off, so indices stop at 7 and the bar holds eight
     /// boxes plus the list box.
     /// </summary>
-    private static int FilterCount => EpicLoot ? FilterTitles.Length : 8;
+    private static int FilterCount => EpicLoot ? FilterTitles.Length : EpicFilter;
 
-    /// <summary>
-    /// 256 is bit 8, the EpicFilter index.
-    /// </summary>
-    internal static bool EpicHidden => EpicLoot && (Plugin.HiddenKinds & 256) != 0;
+    internal static bool EpicHidden => EpicLoot && (Plugin.HiddenKinds & (1 << EpicFilter)) != 0;
 
     internal static string FilterTitle(int filter) => FilterTitles[filter];
 
@@ -219,10 +216,10 @@ internal static class MapView
     private static int Biggest(Record a, Record b)
     {
         // Comparing b against a puts the larger Count first.
-        int by = b.Count.CompareTo(a.Count);
-        if (by != 0) return by;
-        by = a.Pos.x.CompareTo(b.Pos.x);
-        return by != 0 ? by : a.Pos.z.CompareTo(b.Pos.z);
+        int order = b.Count.CompareTo(a.Count);
+        if (order != 0) return order;
+        order = a.Pos.x.CompareTo(b.Pos.x);
+        return order != 0 ? order : a.Pos.z.CompareTo(b.Pos.z);
     }
 
     // One number on a merged pin: the total the sweep gathered up, the anchor included.
