@@ -48,12 +48,12 @@ namespace AutoMapPins
             // Without a local player this is 0, and then no portal counts as private.
             long local = Player.m_localPlayer != null ? Player.m_localPlayer.GetPlayerID() : 0;
             // Private: someone else made it and it is not shared.
-            bool privateOnes = installed && creator != 0 && local != 0 && creator != local && zdo.GetInt(SharedKey, 0) == 0;
+            bool isPrivate = installed && creator != 0 && local != 0 && creator != local && zdo.GetInt(SharedKey, 0) == 0;
             // Returns true only on a change, so an unchanged portal causes no redraw.
-            if (prefab == record.PortalPrefab && color == record.PortalColorIndex && privateOnes == record.PortalPrivate) return false;
+            if (prefab == record.PortalPrefab && color == record.PortalColorIndex && isPrivate == record.PortalPrivate) return false;
             record.PortalPrefab = prefab;
             record.PortalColorIndex = color;
-            record.PortalPrivate = privateOnes;
+            record.PortalPrivate = isPrivate;
             return true;
         }
 

@@ -25,17 +25,17 @@ namespace AutoMapPins
                 if (!hidden) return true;
                 // A live portal within 1 unit supplies its exact position, its tag as label, and
                 // its ID.
-                var pair = ZDOMan.instance?.GetPortalList().Find(z => z != null && Utils.DistanceXZ(z.GetPosition(), pos) < 1f);
+                var portal = ZDOMan.instance?.GetPortalList().Find(z => z != null && Utils.DistanceXZ(z.GetPosition(), pos) < 1f);
                 record = new Record
                 {
                     Thing = "portal",
                     Biome = WorldGenerator.instance != null ? WorldGenerator.instance.GetBiome(pos) : Heightmap.Biome.Meadows,
-                    Pos = pair != null ? pair.GetPosition() : pos,
-                    Label = pair != null ? pair.GetString(ZDOVars.s_tag, "") : null,
+                    Pos = portal != null ? portal.GetPosition() : pos,
+                    Label = portal != null ? portal.GetString(ZDOVars.s_tag, "") : null,
                     Deleted = true,
                 };
                 // Added directly to Members, and Records.Add indexes it next.
-                if (pair != null) record.Members.Add(pair.m_uid);
+                if (portal != null) record.Members.Add(portal.m_uid);
                 Records.Add(record);
             }
             else if (record.Deleted != hidden) record.Deleted = hidden;

@@ -349,8 +349,8 @@ internal static class Tracker
     private static void IdentifySpawners()
     {
         // Only unnamed, visible spawner records are matched.
-        List<Record> probing = Records.All.Where(record => record.Thing == "spawner" && !record.Deleted).ToList();
-        if (probing.Count == 0) return;
+        List<Record> unnamed = Records.All.Where(record => record.Thing == "spawner" && !record.Deleted).ToList();
+        if (unnamed.Count == 0) return;
 
         Dictionary<Record, KeyValuePair<float, ZDO>> matched = new();
 
@@ -359,7 +359,7 @@ internal static class Tracker
             Thing thing = Catalog.ForPrefab(zdo.GetPrefab());
             Vector3 at = zdo.GetPosition();
 
-            foreach (Record record in probing)
+            foreach (Record record in unnamed)
             {
                 float distance = Utils.DistanceXZ(record.Pos, at);
                 if (distance > thing.Spacing) continue;
@@ -389,7 +389,7 @@ internal static class Tracker
         }
 
         // The named count excludes doubles.
-        Plugin.Log?.LogInfo(string.Format("Named {0} of {1} spawner pins after what they spawn", matched.Count - doubles, probing.Count) +
+        Plugin.Log?.LogInfo(string.Format("Named {0} of {1} spawner pins after what they spawn", matched.Count - doubles, unnamed.Count) +
             (doubles > 0 ? string.Format(", removed {0} doubles.", doubles) : "."));
     }
 
@@ -475,7 +475,7 @@ internal static class Tracker
         foreach (Record record in Records.All)
         {
             Thing thing = Catalog.Get(record.Thing);
-            if (thing == null || !Checked(thing) || !ScannedObjects.TryGetValue(KeyOf(thing), out Dictionary<long, List<Vector3>> cells)) continue;
+            if (thing == null || !Scannable(thing) || !ScannedObjects.TryGetValue(KeyOf(thing), out Dictionary<long, List<Vector3>> cells)) continue;
 
             // Short spacings are raised to 6, so a record with spacing 2 still accepts a scanned
             // spot up to 6 away.
@@ -514,7 +514,7 @@ internal static class Tracker
     }
 
     /// <summary>Kinds whose presence the world scan can confirm.</summary>
-    private static bool Checked(Thing thing) =>
+    private static bool Scannable(Thing thing) =>
         thing.Kind == Kind.Deposit || thing.Kind == Kind.Beehive || thing.Kind == Kind.Plant ||
         thing.Kind == Kind.Spawner || thing.Kind == Kind.Chest || thing.Kind == Kind.Built;
 
@@ -541,7 +541,7 @@ internal static class Tracker
         foreach (Record record in Records.All)
         {
             Thing thing = Catalog.Get(record.Thing);
-            if (thing != null && Checked(thing)) wanted.Add(KeyOf(thing));
+            if (thing != null && Scannable(thing)) wanted.Add(KeyOf(thing));
         }
 
         foreach (ZDO zdo in AllObjects(ZDOMan.instance).Values)
@@ -558,7 +558,7 @@ internal static class Tracker
 
             if (thing.Kind == Kind.Built) ScannedBuilds.Add(zdo);
 
-            if (!Checked(thing)) continue;
+            if (!Scannable(thing)) continue;
 
             string key = KeyOf(thing);
             // Only kinds some record already has are indexed, to keep the scan small.
