@@ -39,9 +39,8 @@ namespace AutoMapPins
                 return;
 
             int converted = 0, kept = 0;
-            string[] lines = File.ReadAllLines(file);
             CultureInfo inv = CultureInfo.InvariantCulture;
-            foreach (string line in lines)
+            foreach (string line in File.ReadAllLines(file))
             {
                 string[] f = line.Split('|');
                 if (f.Length < 6)
@@ -81,20 +80,20 @@ namespace AutoMapPins
                     Minimap.instance.RemovePin(pin);
 
                 // A record close by is reused, otherwise a new one is added.
-                Record at = thing.Kind == Kind.Spawner
+                Record existing = thing.Kind == Kind.Spawner
                     ? Records.ClosestSpawner(pos, thing.Spacing, null)
                     : Records.Closest(pos, thing.Spacing, thing.Id);
 
-                if (at != null)
+                if (existing != null)
                 {
                     // The plain "spawner" never replaces a more specific thing already recorded
                     // there.
-                    if (at.Thing != thing.Id && thing.Id != "spawner")
+                    if (existing.Thing != thing.Id && thing.Id != "spawner")
                     {
-                        at.Thing = thing.Id;
+                        existing.Thing = thing.Id;
                         // Label and icon are cleared so that the new thing's own ones show.
-                        at.Label = null;
-                        at.Icon = null;
+                        existing.Label = null;
+                        existing.Icon = null;
                         Records.Dirty = true;
                     }
                 }
@@ -128,12 +127,12 @@ namespace AutoMapPins
                 return null;
             // The world id sits between a dash and a dot in the file name, so the id 12 cannot
             // match a file for the id 123.
-            string mark = "-" + worldUid.ToString(CultureInfo.InvariantCulture) + ".";
+            string worldPart = "-" + worldUid.ToString(CultureInfo.InvariantCulture) + ".";
             return Directory.GetFiles(root, "com.jekkle.valheim.carturmappins.*.pins.txt")
                 .FirstOrDefault(path =>
                 {
                     string file = Path.GetFileName(path);
-                    return file.Contains(mark) &&
+                    return file.Contains(worldPart) &&
                            file.EndsWith("." + character + ".pins.txt", StringComparison.OrdinalIgnoreCase);
                 });
         }

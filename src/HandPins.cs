@@ -133,7 +133,7 @@ internal static class HandPins
         _countedAt = -10f;
         string path = BackupPath;
         CultureInfo culture = CultureInfo.InvariantCulture;
-        List<Minimap.PinData> now = Find();
+        List<Minimap.PinData> onMap = Find();
         int brought = 0;
         foreach (string line in File.ReadAllLines(path))
         {
@@ -151,7 +151,7 @@ internal static class HandPins
             Vector3 pos = new(x, y, z);
             // A pin already on the map with the same type and name, within half a unit across the
             // ground, is not added twice.
-            if (now.Any(pin => pin.m_type == type && pin.m_name == parts[6] && Utils.DistanceXZ(pin.m_pos, pos) < 0.5f))
+            if (onMap.Any(pin => pin.m_type == type && pin.m_name == parts[6] && Utils.DistanceXZ(pin.m_pos, pos) < 0.5f))
             {
                 continue;
             }
