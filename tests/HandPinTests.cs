@@ -1,4 +1,4 @@
-// Jobs 11 to 14: hand-placed pins, deleted pins, cartography tables and the import of the other mod's pins.
+// Hand-placed pins, deleted pins, cartography tables and the import of the other mod's pins.
 using System;
 using System.Globalization;
 using System.IO;

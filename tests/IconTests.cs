@@ -1,4 +1,4 @@
-// Jobs 10 (settings drawers) and 15 (own icons, the white icon style), and the rules they rest on.
+// The settings drawers, own icons and the white icon style, and the rules they rest on.
 using System;
 using System.Globalization;
 using System.IO;

@@ -1,4 +1,4 @@
-// The large map (jobs 7, 8 and 16): zoom steps, merged pins, portals beside places, the game's boss pins,
+// The large map: zoom steps, merged pins, portals beside places, the game's boss pins,
 // Tidy Pins, the filter buttons and the hover tip, their translations; then the rules they rest on.
 using System.Collections.Generic;
 using System.Linq;

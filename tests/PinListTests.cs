@@ -1,4 +1,4 @@
-// Job 9: the pin list window, opened from the list box at the end of the large map's filter bar.
+// The pin list window, opened from the list box at the end of the large map's filter bar.
 using System;
 using System.Linq;
 using System.Reflection;

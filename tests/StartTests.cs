@@ -1,4 +1,4 @@
-// Jobs 1 to 5: the start, the catalog, auto pinning, the records and keeping up.
+// The start, the catalog, auto pinning, the records and keeping up.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
